@@ -131,15 +131,7 @@ namespace PriraTor.Connectors.WebDav.Client
             try
             {
                 var settings = new Connector.Settings(connection_settings);
-                string[] username_parts = settings.Username.Split('\\');
-
-                ConnectionParams connection_params = new ConnectionParams()
-                {
-                    Server = settings.Server,                    
-                    Username = username_parts.Length == 2 ? username_parts[1] : username_parts[0],
-                    UserDomain = username_parts.Length == 2 ? username_parts[0] : "",
-                    Password = settings.Password,                    
-                };                
+                ConnectionParams connection_params = ConnectionParams.Create(settings.Server, settings.Username, settings.Password);
 
                 client = new WebDavClient(connection_params, context);
 

@@ -54,8 +54,8 @@ namespace PriraTor.Connectors.WebDav.Client
                     return;
                 }
 
-                // The stored value is a full server URL. OutputDocument passes it through
-                // GetFullRemotePath, which prefixes Server again unless relative paths are stored.
+                // The stored value is the path relative to the server, which OutputDocument expands
+                // with GetFullRemotePath.
                 if (e.CurrentSetting.Id == Settings.DEFAULT_PATH)
                 {
                     using (var f = new BrowseFolders(client, connection_settings.Server, true, false))
@@ -67,7 +67,7 @@ namespace PriraTor.Connectors.WebDav.Client
                             e.Context.OwnerWindow,
                             WindowStartupLocation.CenterOwner) == DialogResult.OK)
                         {
-                            e.NewValue = f.SelectedItem.FullPath;
+                            e.NewValue = f.SelectedItem.RelativePath;
                         }
                         else
                         {

@@ -37,6 +37,22 @@ namespace PriraTor.Connectors.WebDav.Library
 
 
         /// <summary>
+        /// A username of the form DOMAIN\user is split into UserDomain and Username.
+        /// </summary>
+        public static ConnectionParams Create(string server, string username, string password)
+        {
+            string[] username_parts = username.Split('\\');
+
+            return new ConnectionParams()
+            {
+                Server = server,
+                Username = username_parts.Length == 2 ? username_parts[1] : username_parts[0],
+                UserDomain = username_parts.Length == 2 ? username_parts[0] : "",
+                Password = password,
+            };
+        }
+
+        /// <summary>
         /// Two connections are equal only if all four values match, compared case-sensitively,
         /// password included.
         /// </summary>

@@ -104,15 +104,17 @@ namespace PriraTor.Connectors.WebDav.Library
         public WebDavClientResult TestConnection()
         {
             var headers = new Dictionary<string, string>() { { "Depth", "0" } };
-            HttpWebResponse response = DoWebRequest(GetRemoteUri(_connection_params.Server, true), "PROPFIND", headers, null);
-
-            if (response.StatusCode == HttpStatusCode.OK)
+            using (HttpWebResponse response = DoWebRequest(GetRemoteUri(_connection_params.Server, true), "PROPFIND", headers, null))
             {
-                return WebDavClientResult.Ok();
-            }
-            else
-            {
-                return WebDavClientResult.Error(response.StatusDescription);
+                // A PROPFIND answers 207 Multi-Status, which HttpStatusCode has no member for here.
+                if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == (HttpStatusCode)207)
+                {
+                    return WebDavClientResult.Ok();
+                }
+                else
+                {
+                    return WebDavClientResult.Error(response.StatusDescription);
+                }
             }
         }
 
@@ -330,6 +332,7 @@ namespace PriraTor.Connectors.WebDav.Library
                 // MKCOL fails with 405 when the collection already exists and 409 when the parent
                 // is missing. Both throw and return an Error result.
                 HttpWebResponse response = DoWebRequest(remote_uri, request_method, null, null);
+                response.Close();
                 return WebDavClientResult.Ok();
             }
             catch (Exception ex)
@@ -428,6 +431,7 @@ namespace PriraTor.Connectors.WebDav.Library
                 // proportional to their size.
                 byte[] file_data = System.IO.File.ReadAllBytes(local_file_path);
                 HttpWebResponse response = DoWebRequest(upload_uri, "PUT", null, file_data);                                
+                response.Close();
 
                 // Runs after the PUT, so a property failure throws and returns Error even though
                 // the file content was already stored.

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using PriraTor.Connectors.Sdk.Client;
 using PriraTor.Connectors.Sdk.Client.Actions;
 using PriraTor.Connectors.Sdk.Client.Tools;
+using PriraTor.Connectors.Sdk.Core;
 using PriraTor.Connectors.WebDav.UI.Forms;
 
 namespace PriraTor.Connectors.WebDav.Client.Actions
