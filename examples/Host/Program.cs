@@ -53,9 +53,9 @@ namespace PriraTor.Connectors.WebDav.Examples
             var document_references = new DocumentReferenceCollection();
             var field_set = new FieldSet();
             var action_settings = new SettingCollection();
-            Func<Sdk.Client.Services.IActionProvider, SettingCollection> define = action =>
+            Func<Func<Context, SettingCollection, bool>, SettingCollection> define = setting_definitions =>
             {
-                action.SettingDefinitions(context, action_settings);
+                setting_definitions(context, action_settings);
                 foreach (var value in values.Where(x => action_settings.Any(s => s.Id == x[0])))
                 {
                     action_settings[value[0]].Value = value[1];
@@ -72,7 +72,7 @@ namespace PriraTor.Connectors.WebDav.Examples
                 case "import":
                 {
                     var action = client_actions.Create<IJobImportDocument>();
-                    Console.WriteLine("Result: " + action.ImportDocument(context, client_connection, define(action),
+                    Console.WriteLine("Result: " + action.ImportDocument(context, client_connection, define(action.SettingDefinitions),
                         new string[0], new string[0], arguments[0], out var document_path, document_references));
                     Console.WriteLine("Document path: " + document_path);
                     break;
@@ -84,14 +84,14 @@ namespace PriraTor.Connectors.WebDav.Examples
                     {
                         context.PreviousDocumentReferences.Add("DOCID", "Document ID", arguments[1], arguments[1], arguments[1], DocumentReferenceTypes.DocumentId);
                     }
-                    Console.WriteLine("Result: " + action.OutputDocument(context, client_connection, define(action), arguments[0], document_references, null));
+                    Console.WriteLine("Result: " + action.OutputDocument(context, client_connection, define(action.SettingDefinitions), arguments[0], document_references, null));
                     break;
                 }
                 case "browse":
                 {
                     var action = client_actions.Create<IKfiBrowse>();
                     var display_values = new List<string> { "" };
-                    Console.WriteLine("Result: " + action.ShowBrowseDialog(context, client_connection, define(action), display_values, new List<string>()));
+                    Console.WriteLine("Result: " + action.ShowBrowseDialog(context, client_connection, define(action.SettingDefinitions), display_values, new List<string>()));
                     Console.WriteLine("Display value: " + display_values[0]);
                     break;
                 }
@@ -100,7 +100,7 @@ namespace PriraTor.Connectors.WebDav.Examples
                     var action = arguments[0] == "output"
                         ? (Sdk.Client.Services.IActionProvider)client_actions.Create<IJobOutputDocument>()
                         : client_actions.Create<IKfiBrowse>();
-                    Console.WriteLine("Browsed: " + define(action).Browse("DefaultPath", context, client_connection));
+                    Console.WriteLine("Browsed: " + define(action.SettingDefinitions).Browse("DefaultPath", context, client_connection));
                     Console.WriteLine("Default Path: " + action_settings["DefaultPath"].Value);
                     break;
                 }
@@ -108,7 +108,7 @@ namespace PriraTor.Connectors.WebDav.Examples
                 case "collection-path":
                 {
                     var action = client_actions.Create<IUploadDocument>();
-                    var upload_settings = define(action);
+                    var upload_settings = define(action.SettingDefinitions);
                     action.GetBuiltinUploadFields(context, client_connection, upload_settings, field_set);
                     SetFieldValues(field_set, values);
                     if (args[3] == "upload")
@@ -126,11 +126,7 @@ namespace PriraTor.Connectors.WebDav.Examples
                 case "children":
                 {
                     var action = service_actions.Create<IBrowse>();
-                    action.SettingDefinitions(context, action_settings);
-                    foreach (var value in values)
-                    {
-                        action_settings[value[0]].Value = value[1];
-                    }
+                    define(action.SettingDefinitions);
                     var node_id = arguments.FirstOrDefault();
                     if (args[3] == "node")
                     {
@@ -149,7 +145,7 @@ namespace PriraTor.Connectors.WebDav.Examples
                 case "download":
                 {
                     var action = service_actions.Create<IDownload>();
-                    action.SettingDefinitions(context, action_settings);
+                    define(action.SettingDefinitions);
                     using (var result = action.GetContentStreamAsync(context, service_connection, null, action_settings, arguments[0], CancellationToken.None).Result)
                     {
                         Console.WriteLine($"Result: {result.Status} {result.Message}");
@@ -168,7 +164,7 @@ namespace PriraTor.Connectors.WebDav.Examples
                 case "service-upload":
                 {
                     var action = service_actions.Create<IUpload>();
-                    action.SettingDefinitions(context, action_settings);
+                    define(action.SettingDefinitions);
                     action.GetBuiltinUploadFieldsAsync(context, service_connection, null, action_settings, field_set, CancellationToken.None).Wait();
                     SetFieldValues(field_set, values);
                     var result = action.UploadDocumentAsync(context, service_connection, null, action_settings, field_set,
