@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
@@ -127,10 +128,17 @@ namespace PriraTor.Connectors.WebDav.Library
         {
             remote_path = remote_path.TrimEnd('/');
             remote_path += append_trailing_slash ? "/" : "";
-            // EscapeUriString escapes spaces and similar characters but leaves '#' and '?' alone,
-            // so names containing them split the Uri.
-            var remote_uri = new Uri(Uri.EscapeUriString(remote_path));
+            var remote_uri = new Uri(EscapeRemotePath(remote_path));
             return remote_uri;
+        }
+
+        /// <summary>
+        /// EscapeUriString escapes spaces and similar characters but leaves '#' and '?' alone, so
+        /// they are escaped here too and names containing them do not split the Uri.
+        /// </summary>
+        private static string EscapeRemotePath(string remote_path)
+        {
+            return Uri.EscapeUriString(remote_path).Replace("#", "%23").Replace("?", "%3F");
         }
 
         public string GetFullRemotePath(string relative_remote_path)
@@ -142,8 +150,8 @@ namespace PriraTor.Connectors.WebDav.Library
 
         private string GetRelativeRemotePath(string remote_path)
         {
-            Uri base_uri = new Uri(Uri.EscapeUriString(_connection_params.Server + "/"));
-            Uri uri = new Uri(Uri.EscapeUriString(remote_path));
+            Uri base_uri = new Uri(EscapeRemotePath(_connection_params.Server + "/"));
+            Uri uri = new Uri(EscapeRemotePath(remote_path));
             Uri relative_uri = base_uri.MakeRelativeUri(uri);
             return Uri.UnescapeDataString("/" + relative_uri.OriginalString);
         }
@@ -207,7 +215,7 @@ namespace PriraTor.Connectors.WebDav.Library
 
             NodeInfo node_info = new NodeInfo()
             {
-                FullPath =Uri.UnescapeDataString(node.SelectSingleNode("d:href", xml_ns).InnerXml),                
+                FullPath =Uri.UnescapeDataString(node.SelectSingleNode("d:href", xml_ns).InnerText),                
                 DisplayName = node.SelectSingleNode("d:propstat/d:prop/d:displayname", xml_ns).InnerText,
                 IsCollection = (node.SelectSingleNode("d:propstat/d:prop/d:resourcetype/d:collection", xml_ns) != null),
             };
@@ -350,9 +358,8 @@ namespace PriraTor.Connectors.WebDav.Library
 
                 String request_method = "GET";
                 HttpWebResponse response = DoWebRequest(remote_uri, request_method, null, null);
-                // Parsed but unused. A chunked response without Content-Length makes int.Parse
-                // throw, and the download then fails.
-                int content_length = int.Parse(response.GetResponseHeader("Content-Length"));
+                // Parsed but unused; a chunked response has no Content-Length and leaves it 0.
+                int.TryParse(response.GetResponseHeader("Content-Length"), out int content_length);
                 using (Stream responseStream = response.GetResponseStream())
                 using (FileStream fs = new FileStream(local_file_path, FileMode.Create, FileAccess.Write))
                 {
@@ -375,7 +382,8 @@ namespace PriraTor.Connectors.WebDav.Library
         }
 
         /// <summary>
-        /// Returns the uploaded resource's URI string, which callers store as the document id.
+        /// Returns the uploaded resource's full URL, unescaped like a node's FullPath, which
+        /// callers store as the document id.
         /// parent_remote_path may name a folder, which may not exist yet, or an existing file to
         /// overwrite as a new version.
         /// </summary>
@@ -421,10 +429,10 @@ namespace PriraTor.Connectors.WebDav.Library
                 // For a folder the file name is added under it. Otherwise parent_remote_path
                 // itself is the PUT target, and an existing file is overwritten as a new version.
                 // The trailing slash is required; without it, new Uri(base, name) would replace
-                // the last segment.
+                // the last segment. The name is escaped so that '#' or '?' stays part of it.
                 if (dir_result.Value?.IsCollection == true)
                 {
-                    upload_uri = new Uri(GetRemoteUri(parent_remote_path, true), file_name);
+                    upload_uri = new Uri(GetRemoteUri(parent_remote_path, true), Uri.EscapeDataString(file_name));
                 }
 
                 // Loads the whole file into memory, so very large documents need memory
@@ -437,7 +445,7 @@ namespace PriraTor.Connectors.WebDav.Library
                 // the file content was already stored.
                 this.UpdateDocumentProperties(upload_uri, props);
 
-                return WebDavClientResult.Ok(upload_uri.OriginalString);
+                return WebDavClientResult.Ok(Uri.UnescapeDataString(upload_uri.AbsoluteUri));
             }
             catch (Exception ex)
             {
@@ -447,10 +455,9 @@ namespace PriraTor.Connectors.WebDav.Library
         }
 
         /// <summary>
-        /// PROPPATCH setting every property in one request. Names and values are inserted
-        /// unescaped, so a name needs its own namespace prefix bound in the XML, and values
-        /// containing '&lt;' or '&amp;' make invalid XML. Throws when any propstat status is not
-        /// 200.
+        /// PROPPATCH setting every property in one request. Values are escaped; names are inserted
+        /// unescaped, so a name needs its own namespace prefix bound in the XML. Throws when any
+        /// propstat status is not 200.
         /// </summary>
         private void UpdateDocumentProperties(
             Uri document_uri,
@@ -470,7 +477,7 @@ namespace PriraTor.Connectors.WebDav.Library
 
             foreach (var prop in properties)
             {
-                request_text.Append(string.Format("<{0}>{1}</{0}>", prop.Name, prop.Value));
+                request_text.Append(string.Format("<{0}>{1}</{0}>", prop.Name, SecurityElement.Escape(prop.Value)));
             }
 
             request_text.Append("</D:prop>");

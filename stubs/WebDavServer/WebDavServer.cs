@@ -92,7 +92,8 @@ namespace PriraTor.Connectors.WebDav.Stubs
                     return;
                 }
 
-                var relative_path = string.Join("/", context.Request.Url.AbsolutePath
+                // The raw path, because the listener's Url unescapes "%23" and then cuts the name at '#'.
+                var relative_path = string.Join("/", context.Request.RawUrl.Split('?')[0]
                     .Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString));
                 var local_path = Path.Combine(_root_folder, relative_path);
                 var exists = Directory.Exists(local_path) || File.Exists(local_path);

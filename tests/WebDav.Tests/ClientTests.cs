@@ -165,7 +165,7 @@ namespace PriraTor.Connectors.WebDav.Tests
         [Fact]
         public void UploadDocument_ReportsARefusedProperty_AfterStoringTheFile()
         {
-            var result = Upload(_harness, _connection, ("Collection Path", "/docs", null), ("Note", "a < b", "String"));
+            var result = Upload(_harness, _connection, ("Collection Path", "/docs", null), ("Due date", "soon", "String"));
 
             Assert.Equal(ActionResult.Failure, result);
             Assert.Equal("scanned", _harness.Read("docs/scan.txt"));

@@ -79,6 +79,16 @@ namespace PriraTor.Connectors.WebDav.Tests
                 Assert.Equal(("a.txt", 5L), (result.FileName, result.ContentLength));
                 Assert.Equal("hello", new StreamReader(result.ContentStream).ReadToEnd());
             }
+
+            // Two open downloads of documents with the same name keep their own content.
+            _harness.Write("other/a.txt", "other");
+            using (var first = await action.GetContentStreamAsync(_harness.Context, _connection, null, new SettingCollection(), _harness.Url("docs/a.txt"), CancellationToken.None))
+            using (var second = await action.GetContentStreamAsync(_harness.Context, _connection, null, new SettingCollection(), _harness.Url("other/a.txt"), CancellationToken.None))
+            {
+                Assert.Equal(StatusCodes.Success, second.Status);
+                Assert.Equal("hello", new StreamReader(first.ContentStream).ReadToEnd());
+                Assert.Equal("other", new StreamReader(second.ContentStream).ReadToEnd());
+            }
         }
 
         [Fact]
@@ -102,6 +112,16 @@ namespace PriraTor.Connectors.WebDav.Tests
             Assert.Contains("<Pages>12</Pages>", _harness.Properties("new/folder/Report.txt"));
             Assert.Equal((_harness.Url("new/folder/Report.txt"), DocumentReferenceTypes.Original),
                 (references.Single().InternalValue, ((DocumentReference)references.Single()).ReferenceType));
+
+            // A name with '#' is stored whole, and a value with '&' is sent as text.
+            field_set.SetValue("Name", "Report #2");
+            field_set.SetValue("DAV:author", "Ann & Bob");
+            result = await action.UploadDocumentAsync(_harness.Context, _connection, null, new SettingCollection(), field_set, document, null, references, CancellationToken.None);
+
+            Assert.Equal(StatusCodes.Success, result.Status);
+            Assert.Equal("hello", _harness.Read("new/folder/Report #2.txt"));
+            Assert.Contains("<D:author>Ann &amp; Bob</D:author>", _harness.Properties("new/folder/Report%20%232.txt"));
+            Assert.Equal(_harness.Url("new/folder/Report #2.txt"), references.Last().InternalValue);
         }
     }
 }

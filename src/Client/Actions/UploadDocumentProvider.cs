@@ -269,7 +269,7 @@ namespace PriraTor.Connectors.WebDav.Client.Actions
 					name: FIELD_NAME_ISHIDDEN,
 					label: "",
 					required: false,
-					allowed_field_types: SYSTEM_FIELD_TYPES,
+					allowed_field_types: new[] { FIELD_TYPE_BOOLEAN },
 					default_field_type: FIELD_TYPE_BOOLEAN,
 					max_field_length: 0, // zero dictates no limit
 					max_value_length: 0, // zero dictates no limit

@@ -74,9 +74,9 @@ namespace PriraTor.Connectors.WebDav.Service.Actions
                 // string for a path ending in a separator; e.g. "docs/report.pdf/" gives
                 // "report.pdf".
                 var file_name = Path.GetFileName(path_result.Value.RelativePath.TrimEnd('/'));
-                // The temp file is named only after the document, so two downloads of the same
-                // name share one path and the later one overwrites it.
-                var file_path = Path.Combine(Path.GetTempPath(), file_name);
+                // A new temp file name for each download, so downloads of documents with the same
+                // name do not share one path.
+                var file_path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
                 // The path result is used only for its name; the download itself is addressed by
                 // the node id.

@@ -195,7 +195,7 @@ namespace PriraTor.Connectors.WebDav.Service.Actions
                 upload_field_set.AddField(Settings.FIELD_NAME_AUTHOR, "", false, Settings.SYSTEM_FIELD_TYPES, Settings.FIELD_TYPE_STRING, 255, 255, ValueRequiredTypes.NoValueRequired);
                 upload_field_set.AddField(Settings.FIELD_NAME_DESCRIPTION, "", false, Settings.SYSTEM_FIELD_TYPES, Settings.FIELD_TYPE_STRING, 255, 255, ValueRequiredTypes.NoValueRequired);
                 upload_field_set.AddField(Settings.FIELD_NAME_DISPLAYNAME, "", false, Settings.SYSTEM_FIELD_TYPES, Settings.FIELD_TYPE_STRING, 255, 255, ValueRequiredTypes.NoValueRequired);
-                upload_field_set.AddField(Settings.FIELD_NAME_ISHIDDEN, "", false, Settings.SYSTEM_FIELD_TYPES, Settings.FIELD_TYPE_BOOLEAN, 0, 0, ValueRequiredTypes.NoValueRequired);
+                upload_field_set.AddField(Settings.FIELD_NAME_ISHIDDEN, "", false, new[] { Settings.FIELD_TYPE_BOOLEAN }, Settings.FIELD_TYPE_BOOLEAN, 0, 0, ValueRequiredTypes.NoValueRequired);
 
                 return new ActionResult(StatusCodes.Success);
             }
