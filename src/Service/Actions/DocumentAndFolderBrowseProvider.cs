@@ -43,12 +43,11 @@ namespace PriraTor.Connectors.WebDav.Service.Actions
                 var settings = new Settings(browse_settings);
                 var connection = new Connector.Settings(connection_settings);
                  //creates then logs on to client
-                var pull_result = _connector.CreateClient(context, connection_settings, out var client);
-                if (!pull_result.Success)
+                var logon_result = _connector.CreateClient(context, connection_settings, out var client);
+                if (!logon_result.Success)
                 {
                     context.LogDebugMessage(LogLevel.Debug, "Error logging on");
-                    var result = new GetNodeResult(StatusCodes.Failed, "Error logging on");
-                    return result;
+                    return new GetNodeResult(StatusCodes.Failed, "Error logging on");
                 }
 
                 // An empty or null id means the root, so the configured server address is used as
@@ -60,12 +59,12 @@ namespace PriraTor.Connectors.WebDav.Service.Actions
                     // Whether a node can be picked depends on its kind: folders follow
                     // BrowseFolders, documents follow BrowseDocuments. The node is still returned
                     // either way, only its CanSelect flag changes.
-                    var only_show_something_if_parent_is_true = 
+                    var can_select = 
                         path.Value.IsCollection
                         ? settings.BrowseFolders
                         : settings.BrowseDocuments;
 
-                    var browse_node = MakeBrowseNode(path.Value, only_show_something_if_parent_is_true);
+                    var browse_node = MakeBrowseNode(path.Value, can_select);
                     var properties = GetCommonDisplayProperties();
                     return new GetNodeResult(StatusCodes.Success, properties, browse_node);
                 }
@@ -101,12 +100,11 @@ namespace PriraTor.Connectors.WebDav.Service.Actions
                 var connection = new Connector.Settings(connection_settings);
                 
                 //creates then logs on to client
-                var pull_result = _connector.CreateClient(context, connection_settings, out var client);
-                if (!pull_result.Success)
+                var logon_result = _connector.CreateClient(context, connection_settings, out var client);
+                if (!logon_result.Success)
                 {
                     context.LogDebugMessage(LogLevel.Debug, "Error logging on");
-                    var result = new GetChildrenResult(StatusCodes.Failed, "Error logging on");
-                    return result;
+                    return new GetChildrenResult(StatusCodes.Failed, "Error logging on");
                 }
 
                 node_id = string.IsNullOrEmpty(node_id) ? connection.Server : node_id; //server is root folder

@@ -52,12 +52,11 @@ namespace PriraTor.Connectors.WebDav.Service.Actions
             try
             {
                 //not sure there's an easy async method to log on, so do this
-                var pull_result = _connector.CreateClient(context, connection_settings, out var client);
-                if (!pull_result.Success)
+                var logon_result = _connector.CreateClient(context, connection_settings, out var client);
+                if (!logon_result.Success)
                 {
                     context.LogDebugMessage(LogLevel.Debug, "Error logging on");
-                    var res = new GetContentStreamResult(StatusCodes.Failed, "Error logging on");
-                    return res;
+                    return new GetContentStreamResult(StatusCodes.Failed, "Error logging on");
                 }
 
                 context.LogDebugMessage(LogLevel.Trace, $"Getting document by id '{node_id}'");
