@@ -11,7 +11,7 @@ namespace PriraTor.Connectors.WebDav.Client
     /// </summary>
     public class Connector : IConnector
     {
-        #region Internal and Priave Classes
+        #region Internal and Private Classes
 
         public class Settings
         {

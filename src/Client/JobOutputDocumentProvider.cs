@@ -44,7 +44,7 @@ namespace PriraTor.Connectors.WebDav.Client
             try
             {
                 var settings = new Settings(e.ActionSettings);
-                var connection_settings = new Connector.Settings(e.ConnectionSettings);
+                var connection = new Connector.Settings(e.ConnectionSettings);
 
                 //Create a new Client but don't make a Connection.
                 WebDavClient client = null;
@@ -58,7 +58,7 @@ namespace PriraTor.Connectors.WebDav.Client
                 // with GetFullRemotePath.
                 if (e.CurrentSetting.Id == Settings.DEFAULT_PATH)
                 {
-                    using (var f = new BrowseFolders(client, connection_settings.Server, true, false))
+                    using (var f = new BrowseFolders(client, connection.Server, true, false))
                     {
                         e.Context.LogDebugMessage(LogLevel.Verbose, "Showing WebDAV browse form");
                         if (DialogHelper.ShowDialog(e.Context,
@@ -88,7 +88,7 @@ namespace PriraTor.Connectors.WebDav.Client
 
         #endregion
 
-        #region IKfiBrowse Members
+        #region IJobOutputDocument Members
 
         public bool SettingDefinitions(IContext context, ISettings output_settings)
         {

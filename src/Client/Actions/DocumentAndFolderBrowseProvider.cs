@@ -126,7 +126,7 @@ namespace PriraTor.Connectors.WebDav.Client.Actions
 		    try
 		    {
 				var settings = new Settings(e.ActionSettings);
-			    var acs = new Connector.Settings(e.ConnectionSettings);
+			    var connection = new Connector.Settings(e.ConnectionSettings);
 
 				// A client is created before the setting id is checked, so a failed connection
 				// cancels every browsed setting.
@@ -140,7 +140,7 @@ namespace PriraTor.Connectors.WebDav.Client.Actions
 			    {
 				    // Opens at the server root from the connection settings, since the default
 				    // path is what is being chosen.
-				    using (var browse_folders = new BrowseFolders(client, acs.Server, true, false))
+				    using (var browse_folders = new BrowseFolders(client, connection.Server, true, false))
 				    {
 					    e.Context.LogDebugMessage(LogLevel.Debug, "Showing WebDAV browse form");
 

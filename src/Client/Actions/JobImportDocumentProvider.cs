@@ -59,13 +59,13 @@ namespace PriraTor.Connectors.WebDav.Client.Actions
                 NodeInfo selected_node = null;
                 var selected = false;
 
-                var acs = new Connector.Settings(connection_settings);
+                var connection = new Connector.Settings(connection_settings);
 
                 var form_position_setting = import_document_settings[FORM_POSITION];
 
                 // The form is disposed before the download starts, so only the picked node is kept
                 // past this block.
-                using (var browse_folders = new BrowseFolders(client, acs.Server, false, true))
+                using (var browse_folders = new BrowseFolders(client, connection.Server, false, true))
                 {
 	                context.LogDebugMessage(LogLevel.Debug, "Showing WebDAV browse form");
 

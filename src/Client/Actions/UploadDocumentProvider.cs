@@ -165,8 +165,8 @@ namespace PriraTor.Connectors.WebDav.Client.Actions
 				{
 					case FIELD_TYPE_BOOLEAN:
 						// Same Y/T/1 prefix rule as IsHidden; a null value here throws.
-						var bool_string = field.Value.StartsWith("Y") || field.Value.StartsWith("T") || field.Value.StartsWith("1");
-						prop_value = bool_string ? "1" : "0";
+						var bool_value = field.Value.StartsWith("Y") || field.Value.StartsWith("T") || field.Value.StartsWith("1");
+						prop_value = bool_value ? "1" : "0";
 						break;
 					case FIELD_TYPE_DATE_TIME:
 						if (DateTime.TryParse(field.Value, out var datetime))
@@ -311,7 +311,7 @@ namespace PriraTor.Connectors.WebDav.Client.Actions
 			try
 			{
 				var settings = new Settings(upload_settings, current_field_set);
-				var acs = new Connector.Settings(connection_settings);
+				var connection = new Connector.Settings(connection_settings);
 
 				if (!_connector.CreateClient(context, connection_settings, out var client))
 				{
@@ -322,7 +322,7 @@ namespace PriraTor.Connectors.WebDav.Client.Actions
 				// client is created.
 				if (field_name == Settings.FIELD_NAME_COLLECTION_PATH)
 				{
-					using (var browse_folders = new BrowseFolders(client, acs.Server, true, true))
+					using (var browse_folders = new BrowseFolders(client, connection.Server, true, true))
 					{
 						context.LogDebugMessage(LogLevel.Debug, "Showing WebDAV browse form");
 
@@ -380,11 +380,11 @@ namespace PriraTor.Connectors.WebDav.Client.Actions
 					filename = Path.GetFileName(document_path);
 				}
 
-				var rel_remote_file_path = client.GetFullRemotePath(settings.CollectionPath);
+				var collection_full_path = client.GetFullRemotePath(settings.CollectionPath);
 
-				context.LogDebugMessage(LogLevel.Debug, $"Attempting to upload document to path: {rel_remote_file_path}");
+				context.LogDebugMessage(LogLevel.Debug, $"Attempting to upload document to path: {collection_full_path}");
 				
-				var uploadResponse = client.UploadFile(document_path, rel_remote_file_path, filename, custom_props);
+				var uploadResponse = client.UploadFile(document_path, collection_full_path, filename, custom_props);
 				
 
 				if (uploadResponse.Success)
