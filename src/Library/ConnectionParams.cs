@@ -58,10 +58,7 @@ namespace PriraTor.Connectors.WebDav.Library
         /// </summary>
         public bool EqualTo(ConnectionParams connection_info)
         {
-            bool ret = true;
-
-            return ret &
-                this.Server == connection_info.Server &&
+            return this.Server == connection_info.Server &&
                 this.Username == connection_info.Username &&
                 this.UserDomain == connection_info.UserDomain &&
                 this.Password == connection_info.Password;

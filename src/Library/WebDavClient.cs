@@ -82,7 +82,7 @@ namespace PriraTor.Connectors.WebDav.Library
 
         #endregion
 
-        #region Private methods
+        #region Logging methods
 
         public void LogMessage(LogLevel log_level, string message)
         {
@@ -513,7 +513,7 @@ namespace PriraTor.Connectors.WebDav.Library
                 if (messages.Count > 0)
                 {
                     string message = string.Join("; ", messages.ToArray());
-                    throw new Exception("Unable to update properties: " + message); ;
+                    throw new Exception("Unable to update properties: " + message);
                 }
             }
         }
